@@ -96,7 +96,7 @@ namespace SnippetEngine
 
             for (int i = 0; i < splitted.Count(); i++)
             {
-                if (splitted[i] == "&" || splitted[i] == "|" || splitted[i] == "=" ||
+                if (splitted[i] == "&" || splitted[i] == "|" || splitted[i] == "^" || splitted[i] == "=" ||
                     splitted[i] == "==" || splitted[i] == "!=" ||
                     splitted[i] == "<" || splitted[i] == ">" ||
                     splitted[i] == "<=" || splitted[i] == ">=" ||
@@ -119,14 +119,14 @@ namespace SnippetEngine
 
                     // Drops the trailing space. When the operator is the first token, left stays
                     // empty, so "! x" gives left "" and right "x".
-                    left = left.Substring(0, left.Length - 1);
+                    if (left.Length > 0) left = left.Substring(0, left.Length - 1);
 
                     right = "";
                     foreach (string t3 in splitted.Skip(i + 1))
                         right = right + t3 + " ";
 
                     // When the operator is the last token, right stays empty.
-                    right = right.Substring(0, right.Length - 1);
+                    if (right.Length > 0) right = right.Substring(0, right.Length - 1);
 
                     op = splitted[i];
                     return true;
@@ -636,10 +636,10 @@ namespace SnippetEngine
                     type = ExpressionType.etNotEqual;
 
                 else if (textOperator == "<=")
-                    type = ExpressionType.etLessEqual;
+                    type = ExpressionType.etMoreEqual;
 
                 else if (textOperator == ">=")
-                    type = ExpressionType.etMoreEqual;
+                    type = ExpressionType.etLessEqual;
 
                 else if (textOperator == ">")
                     type = ExpressionType.etLess;

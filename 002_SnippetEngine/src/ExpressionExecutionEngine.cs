@@ -218,9 +218,7 @@ namespace SnippetEngine
             }
         }
         /// <summary>
-        /// Integers are XORed with MaxValue, not complemented. That flips every bit except the sign
-        /// bit for long, int and short, so int 5 gives 2147483642 and not -6. Only byte gets a full
-        /// complement, for example 5 gives 250.
+        /// Integers get their bitwise complement, so int 5 gives -6 and byte 5 gives 250.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal static object _NOT(object a)
@@ -232,11 +230,11 @@ namespace SnippetEngine
             else if ((!(a is long) && !(a is int) && !(a is short) && !(a is byte)))
                 return null;
             else if (a is long)
-                return Convert.ToInt64(a) ^ long.MaxValue;
+                return ~Convert.ToInt64(a);
             else if (a is int)
-                return Convert.ToInt32(a) ^ int.MaxValue;
+                return ~Convert.ToInt32(a);
             else if (a is short)
-                return (short)(Convert.ToInt16(a) ^ short.MaxValue);
+                return (short)~Convert.ToInt16(a);
             else
                 return (byte)(Convert.ToByte(a) ^ byte.MaxValue);
         }
