@@ -295,7 +295,7 @@ namespace SnippetEngine {
             }
         }
 
-		static bool LoadFromStreamReader(BinaryReader br, out object[] Ressources, out SnippetExecutionInstruction[] CodeSegment)
+		bool LoadFromStreamReader(BinaryReader br, out object[] Ressources, out SnippetExecutionInstruction[] CodeSegment)
 		{
 			System.Collections.Generic.List<object> Res = new System.Collections.Generic.List<object>();
 			System.Collections.Generic.List<SnippetExecutionInstruction> Ins = new System.Collections.Generic.List<SnippetExecutionInstruction>();
@@ -330,10 +330,9 @@ namespace SnippetEngine {
 				throw new InvalidDataException("Die Nebendateiversion der Snippet-Binary ist höher, als die maximale Nebendateiversionnummer, die von dieser Library verarbeitet werden kann.\n Suchen Sie im Internet nach einer neueren Version des SnippetEngine-Librarys.");
 			}
 
-			// Title and main flag must be read even here, so that the stream is positioned at the
-			// resource count.
-			string title = br.ReadString();
-			bool isMain = br.ReadBoolean();
+			// Title and main flag are kept, so that a loaded sheet can be linked like a compiled one.
+			Title = br.ReadString();
+			_isMainSheet = br.ReadBoolean();
 
 			int size = br.ReadInt32();
 			for(int i=0;i<size;i++)
@@ -461,14 +460,14 @@ namespace SnippetEngine {
                             continue; //Alles ok, weiter mit dem nächsten Block.
                         terminate = true;
                         continue;
-                    // The jump is inverted here: false falls through, and true jumps by p2
-                    // relative to this block.
+                    // True falls through to plug 1's code, and false jumps by p2 relative to
+                    // this block to plug 2's code.
                     case SnippetExecutionInstruction.InstructionOpCode.ioIfElse:
                         exp = ExpressionAt(Inst.p1);
                         var eval2 = exp.ExecuteBool();
                         if (!eval2.HasValue)
                             throw new ExpressionExecutionEngineException("Der Ausdruck lieferte keine boolsches Ergebnis.\nFehler:" + Enum.GetName(typeof(ErrorStats), exp.errors));
-                        if (eval2.Value == false)
+                        if (eval2.Value == true)
                             continue;
                         curInst += Inst.p2 - 1;
                         continue;

@@ -115,16 +115,15 @@ namespace SnippetEngine.Snippets
             connectedClass = other.Owner;
             connectedPlug = other;
 
-            // Exact equality: a plug with Inbox|Multi matches neither branch, so its direction is
-            // not checked.
-            if (_plugboxType == PlugboxType.pt_Inbox)
+            // Tested as flags, so an Inbox|Multi plug counts as an inbox.
+            if ((_plugboxType & PlugboxType.pt_Inbox) > 0)
             {
-                if (other.plugboxType == PlugboxType.pt_Inbox)
+                if ((other.plugboxType & PlugboxType.pt_Inbox) > 0)
                     throw new SnippetCompilationException("Die Verbindung zum nächsten Snippet ist fehlerhaft!\nZwei Eingänge miteinander verbunden.", new CompilationErrorPosition("Two inbox plugs are connected", WireID, CompilationErrorPosition.CompilationErrorType.WrongWireSetting));
             }
-            else if (_plugboxType == PlugboxType.pt_Outbox)
+            else if ((_plugboxType & PlugboxType.pt_Outbox) > 0)
             {
-                if (other.plugboxType == PlugboxType.pt_Outbox)
+                if ((other.plugboxType & PlugboxType.pt_Outbox) > 0)
                     throw new SnippetCompilationException("Die Verbindung zum nächsten Snippet ist fehlerhaft!\nZwei Ausgänge miteinander verbunden.", new CompilationErrorPosition("Two outbox plugs are connected", WireID, CompilationErrorPosition.CompilationErrorType.WrongWireSetting));
             }
 
