@@ -103,8 +103,13 @@ namespace SnippetCmdRuntime
 
             // ist die Datei auf die der letzte Parameter zeigt, existent und ladbar?
             var lastIndex = args.Count() - 1;
-            // Only the last argument is used here. Any earlier arguments are not read by this
-            // method.
+            // Die Parameter davor sind vorab gegebene Antworten <name>=<wert>; ohne "=" gilt der
+            // Parameter als Antwort für arg() ohne Namen.
+            foreach (var given in args.Take(lastIndex))
+            {
+                int eq = given.IndexOf('=');
+                ValuesList[eq < 0 ? "" : given.Substring(0, eq)] = given.Substring(eq + 1);
+            }
             var exfile = args[lastIndex];
             Console.WriteLine("Datei: " + exfile);
 
