@@ -28,15 +28,7 @@ namespace SnippetEngine.Tests
             return Helpers.Compile(sw.ToBytes("Haupt", true));
         }
 
-        static ExecutableByteCode Sub()
-        {
-            var sw = new SheetWriter();
-            sw.Start(1);
-            sw.Message(new long[] { 2 }, 3, "", "Unter");
-            sw.Exit(4);
-            sw.Wire(1, 2); sw.Wire(3, 4);
-            return Helpers.Compile(sw.ToBytes("Unter", false));
-        }
+        static ExecutableByteCode Sub() => Helpers.Compile(Helpers.MessageSheet("Unter", false, "Unter"));
 
         static byte[] Saved(ExecutableByteCode code)
         {

@@ -18,6 +18,19 @@ namespace SnippetEngine.Tests
             });
         }
 
+        /// <summary>
+        /// Start -> Meldung -> Exit.
+        /// </summary>
+        public static byte[] MessageSheet(string title, bool mainSheet, string message)
+        {
+            var sw = new WriteExample.SheetWriter();
+            sw.Start(1);
+            sw.Message(new long[] { 2 }, 3, "", message);
+            sw.Exit(4);
+            sw.Wire(1, 2); sw.Wire(3, 4);
+            return sw.ToBytes(title, mainSheet);
+        }
+
         public static List<string> Run(ExecutableByteCode code, ExecutableByteCode.RequireDataDelegate requireData = null)
         {
             var output = new List<string>();

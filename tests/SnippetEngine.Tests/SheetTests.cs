@@ -115,12 +115,7 @@ namespace SnippetEngine.Tests
         [Fact]
         public void AJumpRunsTheSheetOfThatTitleOrReportsItMissing()
         {
-            var sub = new SheetWriter();
-            sub.Start(1);
-            sub.Message(new long[] { 2 }, 3, "", "im Unterblatt");
-            sub.Exit(4);
-            sub.Wire(1, 2); sub.Wire(3, 4);
-            ExecutableByteCode unter = Helpers.Compile(sub.ToBytes("Unter", false));
+            ExecutableByteCode unter = Helpers.Compile(Helpers.MessageSheet("Unter", false, "im Unterblatt"));
             var sw = new SheetWriter();
             sw.Start(1);
             sw.Jump(new long[] { 2 }, 3, "Unter");
