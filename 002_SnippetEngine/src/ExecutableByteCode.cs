@@ -504,6 +504,7 @@ namespace SnippetEngine {
 		}
     }
 
+    [Serializable]
     public class ExpressionExecutionEngineException : Exception
     {
         public ExpressionExecutionEngineException() { }

@@ -87,25 +87,25 @@ namespace SnippetEngine
                     case ExpressionType.etLessEqual:
                         t1 = ExecStack.Pop();
                         t2 = ExecStack.Pop();
-                        t1 = ExpressionExecutionEngine._LessEQUAL(t1, t2);
+                        t1 = ExpressionExecutionEngine._LessEQUAL(t2, t1);
                         ExecStack.Push(t1);
                         break;
                     case ExpressionType.etMoreEqual:
                         t1 = ExecStack.Pop();
                         t2 = ExecStack.Pop();
-                        t1 = ExpressionExecutionEngine._MoreEQUAL(t1, t2);
+                        t1 = ExpressionExecutionEngine._MoreEQUAL(t2, t1);
                         ExecStack.Push(t1);
                         break;
                     case ExpressionType.etMore:
                         t1 = ExecStack.Pop();
                         t2 = ExecStack.Pop();
-                        t1 = ExpressionExecutionEngine._MORE(t1, t2);
+                        t1 = ExpressionExecutionEngine._MORE(t2, t1);
                         ExecStack.Push(t1);
                         break;
                     case ExpressionType.etLess:
                         t1 = ExecStack.Pop();
                         t2 = ExecStack.Pop();
-                        t1 = ExpressionExecutionEngine._LESS(t1, t2);
+                        t1 = ExpressionExecutionEngine._LESS(t2, t1);
                         ExecStack.Push(t1);
                         break;
                     case ExpressionType.etPlus:
@@ -117,8 +117,9 @@ namespace SnippetEngine
                     case ExpressionType.etMinus:
                         t1 = ExecStack.Pop();
                         t2 = ExecStack.Pop();
-                        // Minus, Div and Mod are order sensitive, so they pass (left, right) as
-                        // (t2, t1). The other binary operators pass (t1, t2) as they are.
+                        // Minus, Div, Mod and the comparisons are order sensitive, so they
+                        // pass (left, right) as (t2, t1). The other binary operators pass
+                        // (t1, t2) as they are.
                         t1 = ExpressionExecutionEngine._MINUS(t2, t1);
                         ExecStack.Push(t1);
                         break;
@@ -359,6 +360,7 @@ namespace SnippetEngine
 
     }
 
+    [Serializable]
     public class ExpressionCompilationException : Exception
     {
         public ExpressionCompilationException() : base() { }

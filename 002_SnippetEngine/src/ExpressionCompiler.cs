@@ -163,6 +163,8 @@ namespace SnippetEngine
                         tempbr.Add(new ExpressionBracket(pml, false));
                         pml = "";
                     }
+                    else
+                        pml += expression[i];
                     opens++;
                 }
                 else
@@ -177,6 +179,8 @@ namespace SnippetEngine
                     else
                         if (opens < 0)
                         throw new ExpressionCompilationException("Die Klammern sind im Ausdruck nicht ausgeglichen. Es gibt mehr schließende als öffnende Klammern.");
+                    else
+                        pml += expression[i];
 
                 }
                 else
@@ -297,10 +301,12 @@ namespace SnippetEngine
 
                     // Takes a following '=' into the same token, so "<=" and "==" stay whole. A
                     // following '!' or other character is not treated this way.
-                    if (ret[i + 1] == '=')
+                    if (i + 1 < ret.Length && ret[i + 1] == '=')
                         i++;
 
-                    // An operator that is the last character makes ret[i + 1] go out of range.
+                    if (i + 1 >= ret.Length)
+                        throw new ExpressionCompilationException("Der Ausdruck endet mit einem Operator.");
+
                     if (ret[i + 1] != ' ')
                     {
                         ret = ret.Substring(0, i + 1) + " " + ret.Substring(i + 1);
@@ -422,9 +428,9 @@ namespace SnippetEngine
                 for (int i = 0; i < Brackets.Count(); i++)
                 {
                     if (Brackets[i].Bracket)
-                        retval += "(" + Brackets[i] + ") ";
+                        retval += "(" + Brackets[i].Expression + ") ";
                     else
-                        retval += Brackets[i] + " ";
+                        retval += Brackets[i].Expression + " ";
                 }
 
                 retval = retval.Substring(0, retval.Length - 1);
@@ -454,7 +460,8 @@ namespace SnippetEngine
                     }
 
                     // A single piece becomes the whole expression, which removes one layer of
-                    // redundant outer brackets.
+                    // redundant outer brackets. A bracketed piece is split again below.
+                    bool unwrapped = Brackets.Count() == 1 && Brackets[0].Bracket;
                     if (ret == true && Brackets.Count() == 1)
                     {
                         Brackets[0].Bracket = false;
@@ -467,6 +474,13 @@ namespace SnippetEngine
                         Brackets[0].Bracket = false;
                         ret = false;
                         this.Expression = Brackets[0].Expression;
+                    }
+
+                    // The unwrapped text may hold brackets of its own, as in "((a + b) * c)".
+                    if (unwrapped)
+                    {
+                        this.Brackets = new ExpressionBracket[0];
+                        return Normalize();
                     }
                 }
 
@@ -636,16 +650,16 @@ namespace SnippetEngine
                     type = ExpressionType.etNotEqual;
 
                 else if (textOperator == "<=")
-                    type = ExpressionType.etMoreEqual;
-
-                else if (textOperator == ">=")
                     type = ExpressionType.etLessEqual;
 
+                else if (textOperator == ">=")
+                    type = ExpressionType.etMoreEqual;
+
                 else if (textOperator == ">")
-                    type = ExpressionType.etLess;
+                    type = ExpressionType.etMore;
 
                 else if (textOperator == "<")
-                    type = ExpressionType.etMore;
+                    type = ExpressionType.etLess;
 
                 else if (textOperator == "!")
                     type = ExpressionType.etNot;
@@ -693,8 +707,8 @@ namespace SnippetEngine
                             throw new ExpressionCompilationException("Kann Konstante nicht kompillieren.");
 
                         // The order matters. "5" becomes int, "5000000000" becomes long, "1.5"
-                        // becomes double, and "true" becomes bool. double.TryParse uses the
-                        // current culture.
+                        // becomes double, and "true" becomes bool. The double is read with a dot
+                        // as decimal point, whatever the current culture.
                         if (bool.TryParse(this.Expression, out b))
                         {
                             value = b;
@@ -710,7 +724,7 @@ namespace SnippetEngine
                             value = l;
                         }
                         else
-                            if (double.TryParse(this.Expression, out d))
+                            if (double.TryParse(this.Expression, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d))
                         {
                             value = d;
                         }

@@ -7,9 +7,10 @@ namespace SnippetEngine
   
 
     /// <summary>
-    /// Not marked [Serializable], so binary serialization of this exception type fails even though
-    /// it provides the serialization constructor.
+    /// Serializable with its error position, which GetObjectData stores and the protected
+    /// constructor reads back.
     /// </summary>
+    [Serializable]
     public class SnippetCompilationException : Exception
     {
 

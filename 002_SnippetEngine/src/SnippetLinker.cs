@@ -25,8 +25,8 @@ namespace SnippetEngine
         int? MainPageId = null;
         public bool hasMainPage { get { return MainPageId != null; } }
         /// <summary>
-        /// Volatile so that a close done on one thread is seen before the lock is taken in
-        /// BindExecutableByteCode.
+        /// Set and tested under the lock on Bins, so no sheet is added once the resources are being
+        /// bound.
         /// </summary>
         volatile bool _closed = false;
         public bool Closed
@@ -36,9 +36,9 @@ namespace SnippetEngine
 
         public bool BindExecutableByteCode(ExecutableByteCode exc)
         {
-            if (_closed) throw new SnippetLinkerException("Die Daten-Liste des Linkers ist bereits abgeschlossen. Es können keine neuen Daten eingebunden werden.");
             lock (Bins)
             {
+                if (_closed) throw new SnippetLinkerException("Die Daten-Liste des Linkers ist bereits abgeschlossen. Es können keine neuen Daten eingebunden werden.");
                 if (exc.isMainSheet)
                 {
                     // A second main sheet is refused with false rather than an exception and is
@@ -85,7 +85,7 @@ namespace SnippetEngine
             // Can run only once; it also closes the linker so the sheet list cannot change
             // afterwards.
             if (Allocs != null || GlobalRessources != null) throw new SnippetLinkerException("Die Daten im Linker wurden bereits gebunden.");
-            _closed = true;
+            lock (Bins) _closed = true;
             GlobalRessources = new List<object>();
             Allocs = new List<SnippetExecutable.ResAllocInfo>();
             // Indices are ushort to match the file fields, so more than 65535 sheets or resources

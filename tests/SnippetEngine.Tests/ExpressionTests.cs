@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -21,10 +22,16 @@ namespace SnippetEngine.Tests
         public void ArithmeticBracketsAndConstants()
         {
             Assert.Equal(20, Run("(2 + 3) * 4"));
+            Assert.Equal(20, Run("((2 + 3) * 4)"));
             Assert.Equal(5, Run("7 - 2"));
             Assert.Equal(3, Run("7 / 2"));
             Assert.Equal(1, Run("7 % 3"));
             Assert.Equal(5000000000L, Run("5000000000"));
+            // der Punkt bleibt Dezimalpunkt, auch wo er Tausender trennt
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(1.5, Run("1.5")); }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal(true, Run("true"));
             Assert.Equal("Hallo Welt", Run("Hallo Welt"));
             Assert.Equal("", Run("\"\""));

@@ -34,7 +34,7 @@ namespace SnippetEngine.Tests
         }
 
         [Fact]
-        public void TwoWiredInboxesAreACriticalError()
+        public void WiringErrorsAreCritical()
         {
             // der zweite Eingang von A hängt am Eingang von B
             var sheet = new SheetWriter();
@@ -47,6 +47,18 @@ namespace SnippetEngine.Tests
 
             Assert.Null(Helpers.Compile(sheet.ToBytes("Blatt", true), log));
             Assert.Contains(log, p => p.Raison == "Two inbox plugs are connected");
+
+            // der Else-Ausgang 4 des If/Else hängt an keinem Draht
+            var open = new SheetWriter();
+            open.Start(1);
+            open.IfElse("1 < 2", new long[] { 2 }, 3, 4);
+            open.Message(new long[] { 5 }, 6, "", "THEN");
+            open.Exit(7);
+            open.Wire(1, 2); open.Wire(3, 5); open.Wire(6, 7);
+            log.Clear();
+
+            Assert.Null(Helpers.Compile(open.ToBytes("Blatt", true), log));
+            Assert.Contains(log, p => p.Raison == "outbox empty");
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace SnippetEngine.Snippets
             #region Alles außer Ausnahmekreislauf-Dienst
             if (getPlugs().Any(p => { return ((p.plugboxType & Plugs.PlugboxType.pt_Inbox) > 0) && p.connectedClass != null; }))
             {
-                suc = getPlugs().Any(p => { return ((p.plugboxType & Plugs.PlugboxType.pt_Outbox) > 0) && p.connectedClass != null; });
+                suc = getPlugs().All(p => { return ((p.plugboxType & Plugs.PlugboxType.pt_Outbox) == 0) || p.connectedClass != null; });
             }
 
             if (suc == false)

@@ -51,9 +51,9 @@ namespace SnippetEngine.Snippets
 
         public override bool Prepare(out string[] Informations)
         {
-            // Only a block whose first plug is wired is checked; an unreached block passes without
-            // an outgoing wire.
-            if (getPlugs()[0].connectedClass != null)
+            // Only a block with a wired inbox is checked; an unreached block passes without an
+            // outgoing wire.
+            if (getPlugs().Any(p => (p.plugboxType & Plugs.PlugboxType.pt_Inbox) > 0 && p.connectedClass != null))
                 if (!getPlugs().Any(p => (p.plugboxType & Plugs.PlugboxType.pt_Outbox) > 0 && p.connectedClass != null))
                     throw new SnippetCompilationException("Die Befehlskette endet nicht an einem End-Punkt", new CompilationErrorPosition("outbox empty", Id, CompilationErrorPosition.CompilationErrorType.WrongWireSetting));
 
