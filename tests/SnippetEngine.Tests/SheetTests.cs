@@ -59,6 +59,16 @@ namespace SnippetEngine.Tests
 
             Assert.Null(Helpers.Compile(open.ToBytes("Blatt", true), log));
             Assert.Contains(log, p => p.Raison == "outbox empty");
+
+            // erster Eingang 10 offen, der zweite verdrahtet, der Ausgang 3 offen
+            var message = new SheetWriter();
+            message.Start(1);
+            message.Message(new long[] { 10, 2 }, 3, "", "M");
+            message.Wire(1, 2);
+            log.Clear();
+
+            Assert.Null(Helpers.Compile(message.ToBytes("Blatt", true), log));
+            Assert.Contains(log, p => p.Raison == "outbox empty");
         }
 
         [Fact]

@@ -64,17 +64,26 @@ namespace SnippetEngine.Snippets
         /// </summary>
         public void SimplifyConnection(CWireNodeSnippet.findSnippetID callback)
         {
+            // Every plug is tried, so an open plug does not leave the others unresolved; the first
+            // failure is thrown afterwards.
+            SnippetCompilationException first = null;
             foreach (Plugs s in _plugs)
-                s.SimplifyConnection(callback);
+                try { s.SimplifyConnection(callback); }
+                catch (SnippetCompilationException e) { first = first ?? e; }
+            if (first != null) throw first;
         }
 
         /// <summary>
-        /// Resolves each plug's wire end to the plug at the other side; any unresolved plug throws.
+        /// Resolves each plug's wire end to the plug at the other side; the first unresolved plug
+        /// throws once all plugs are tried.
         /// </summary>
         public void MakeConnection(Plugs.findSnippetDelegate callback)
         {
+            SnippetCompilationException first = null;
             foreach (Plugs s in _plugs)
-                s.MakeConnection(callback);
+                try { s.MakeConnection(callback); }
+                catch (SnippetCompilationException e) { first = first ?? e; }
+            if (first != null) throw first;
         }
 
         /// <summary>
