@@ -64,13 +64,7 @@ namespace SnippetEngine.Snippets
         /// </summary>
         public void SimplifyConnection(CWireNodeSnippet.findSnippetID callback)
         {
-            // Every plug is tried, so an open plug does not leave the others unresolved; the first
-            // failure is thrown afterwards.
-            SnippetCompilationException first = null;
-            foreach (Plugs s in _plugs)
-                try { s.SimplifyConnection(callback); }
-                catch (SnippetCompilationException e) { first = first ?? e; }
-            if (first != null) throw first;
+            EachPlug(s => s.SimplifyConnection(callback));
         }
 
         /// <summary>
@@ -79,9 +73,18 @@ namespace SnippetEngine.Snippets
         /// </summary>
         public void MakeConnection(Plugs.findSnippetDelegate callback)
         {
+            EachPlug(s => s.MakeConnection(callback));
+        }
+
+        /// <summary>
+        /// Every plug is tried, so an open plug does not leave the others unresolved; the first
+        /// failure is thrown afterwards.
+        /// </summary>
+        private void EachPlug(Action<Plugs> step)
+        {
             SnippetCompilationException first = null;
             foreach (Plugs s in _plugs)
-                try { s.MakeConnection(callback); }
+                try { step(s); }
                 catch (SnippetCompilationException e) { first = first ?? e; }
             if (first != null) throw first;
         }
