@@ -241,7 +241,7 @@ namespace SnippetEngine
         {
             int position = 0;
             MemoryStream M = new MemoryStream();
-            List<object> Signs = new List<object>();
+            List<object> Ressources = new List<object>();
             byte[] bin = new byte[0];
             using (MemoryStream tm = new MemoryStream())
             {
@@ -251,8 +251,8 @@ namespace SnippetEngine
                 {
                     Code[position].WriteToStream(tm, Res =>
                     {
-                        Signs.Add(Res);
-                        return (short)(Signs.Count - 1);
+                        Ressources.Add(Res);
+                        return (short)(Ressources.Count - 1);
                     });
                     position++;
                 }
@@ -263,10 +263,10 @@ namespace SnippetEngine
                 // The char array is written without a length prefix, which is why LoadFromBytes
                 // reads exactly ".exb-".Length chars.
                 bw.Write(".exb-".ToCharArray());
-                bw.Write((short)Signs.Count);
-                for (int i = 0; i < Signs.Count; i++)
+                bw.Write((short)Ressources.Count);
+                for (int i = 0; i < Ressources.Count; i++)
                 {
-                    ExecutableByteCode.WriteRessource(bw, Signs[i]);
+                    ExecutableByteCode.WriteRessource(bw, Ressources[i]);
                 }
                 bw.Write(Code.Count());
                 bw.Write(bin.Count());

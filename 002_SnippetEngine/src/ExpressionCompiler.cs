@@ -114,16 +114,16 @@ namespace SnippetEngine
                     }
 
                     left = "";
-                    foreach (string t3 in splitted.Take(i))
-                        left = left + t3 + " ";
+                    foreach (string token in splitted.Take(i))
+                        left = left + token + " ";
 
                     // Drops the trailing space. When the operator is the first token, left stays
                     // empty, so "! x" gives left "" and right "x".
                     if (left.Length > 0) left = left.Substring(0, left.Length - 1);
 
                     right = "";
-                    foreach (string t3 in splitted.Skip(i + 1))
-                        right = right + t3 + " ";
+                    foreach (string token in splitted.Skip(i + 1))
+                        right = right + token + " ";
 
                     // When the operator is the last token, right stays empty.
                     if (right.Length > 0) right = right.Substring(0, right.Length - 1);
@@ -146,7 +146,7 @@ namespace SnippetEngine
         /// </summary>
         public static bool TestAufKlammern(string expression, out ExpressionBracket[] Brackets)
         {
-            string pml = "";
+            string piece = "";
             List<ExpressionBracket> tempbr = new List<ExpressionBracket>();
 
 
@@ -160,11 +160,11 @@ namespace SnippetEngine
                     {
                         // Text before an opening bracket becomes its own unbracketed piece; nested
                         // brackets stay in the text.
-                        tempbr.Add(new ExpressionBracket(pml, false));
-                        pml = "";
+                        tempbr.Add(new ExpressionBracket(piece, false));
+                        piece = "";
                     }
                     else
-                        pml += expression[i];
+                        piece += expression[i];
                     opens++;
                 }
                 else
@@ -173,29 +173,29 @@ namespace SnippetEngine
                     opens--;
                     if (opens == 0)
                     {
-                        tempbr.Add(new ExpressionBracket(pml, true));
-                        pml = "";
+                        tempbr.Add(new ExpressionBracket(piece, true));
+                        piece = "";
                     }
                     else
                         if (opens < 0)
                         throw new ExpressionCompilationException("Die Klammern sind im Ausdruck nicht ausgeglichen. Es gibt mehr schließende als öffnende Klammern.");
                     else
-                        pml += expression[i];
+                        piece += expression[i];
 
                 }
                 else
                 {
-                    pml += expression[i];
+                    piece += expression[i];
                 }
             }
             if (opens != 0)
                 throw new ExpressionCompilationException("Die Klammern sind im Ausdruck nicht ausgeglichen. Es gibt mehr öffnende als schließende Klammern.");
 
             // Trailing text beginning with ';' is dropped.
-            if (pml.Trim().Length > 0)
-                if (pml.Trim()[0] != ';')
+            if (piece.Trim().Length > 0)
+                if (piece.Trim()[0] != ';')
                 {
-                    tempbr.Add(new ExpressionBracket(pml, false));
+                    tempbr.Add(new ExpressionBracket(piece, false));
                 }
 
             // Empty pieces are removed, e.g. the text before a leading bracket.

@@ -13,7 +13,7 @@ namespace SnippetEngine
         /// </summary>
         public static ExecutableByteCode CompileSnippSheet(byte[] data, CompilationLogEntry callback)
         {
-            bool rtn = false;
+            bool critical = false;
             bool ret = true;
             // Integer division, so a sheet under 1024 bytes reports 0 kBytes.
             callback("Lese Datenstruktur " + (data.Count() / 1024).ToString() + " kBytes...",
@@ -33,19 +33,19 @@ namespace SnippetEngine
             callback("Verbinde Strukturen",
                 new CompilationErrorPosition("SnippSheetClasses connect...", -1, CompilationErrorPosition.CompilationErrorType.NoError));
             bool crit;
-            // ret collects any error, rtn collects critical ones. Connections must exist before
+            // ret collects any error, critical only the critical ones. Connections must exist before
             // Prepare runs on each snippet.
             ret &= MakeConnection(snippets, callback, out crit);
-            rtn = rtn || crit;
+            critical = critical || crit;
             callback("Bereite Daten vor...",
                 new CompilationErrorPosition("prefetch", -1, CompilationErrorPosition.CompilationErrorType.NoError));
             ret &= PrefetchData(snippets, out crit,callback);
-            rtn = rtn || crit;
+            critical = critical || crit;
             // Non-critical errors only log a message and compilation goes on. Errors are reported
             // with type NoError here.
-            if (!ret && !rtn) callback("Es traten Fehler bei der Bearbeitung auf!", new CompilationErrorPosition("errors", -1,
+            if (!ret && !critical) callback("Es traten Fehler bei der Bearbeitung auf!", new CompilationErrorPosition("errors", -1,
                 CompilationErrorPosition.CompilationErrorType.NoError));
-            else if (!ret & rtn)
+            else if (!ret & critical)
             {
                 callback("Es traten schwerwiegende Fehler bei der Bearbeitung auf! Kompilieren abgebrochen.", new CompilationErrorPosition("fatal errors", -1,
                 CompilationErrorPosition.CompilationErrorType.IllegalSnippSheet));
@@ -57,19 +57,19 @@ namespace SnippetEngine
             // anfang: Startpunkt!
             callback("Schreibe ByteCode",
                 new CompilationErrorPosition("compile", -1, CompilationErrorPosition.CompilationErrorType.NoError));
-            object[] data_;
+            object[] ressources;
             // Throws SnippetCompilationException when the sheet has no start snippet; this is not
             // caught here.
-            SnippetExecutionInstruction[] rtn_ = CompileIt(snippets, callback,out data_);
+            SnippetExecutionInstruction[] instructions = CompileIt(snippets, callback,out ressources);
             callback("ByteCode erzeugt...",
                 new CompilationErrorPosition("compile done", -1, CompilationErrorPosition.CompilationErrorType.NoError));
-            ExecutableByteCode rtn2 = new ExecutableByteCode(rtn_, data_);
-            rtn2.Title = title;
+            ExecutableByteCode byteCode = new ExecutableByteCode(instructions, ressources);
+            byteCode.Title = title;
             // The main-sheet flag from the reader is carried onto the bytecode so the linker can
             // pick the main page.
             if (mainsheet)
-                rtn2.setMainSheet();
-            return rtn2;
+                byteCode.setMainSheet();
+            return byteCode;
 
         }
 

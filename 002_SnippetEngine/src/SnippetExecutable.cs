@@ -51,19 +51,19 @@ namespace SnippetEngine
         private bool LoadExecutableData(BinaryReader br)
         {
             // Signatur
-            var SnipExecSig_ = br.ReadChars(SnipExecSig.Length-2);
-            if (new string(SnipExecSig_) != SnipExecSig.Substring(0, SnipExecSig.Length - 2))
-                throw new SnippetExecutableException("Fehler beim Laden der Datei!\nKeine gültige Datei-Signatur einer SnippetExecutable. Signatur: " + new string(SnipExecSig_));
-            SnipExecSig_ = br.ReadChars(2);
-            if (new string(SnipExecSig_) != "01")
+            var marker = br.ReadChars(SnipExecSig.Length-2);
+            if (new string(marker) != SnipExecSig.Substring(0, SnipExecSig.Length - 2))
+                throw new SnippetExecutableException("Fehler beim Laden der Datei!\nKeine gültige Datei-Signatur einer SnippetExecutable. Signatur: " + new string(marker));
+            marker = br.ReadChars(2);
+            if (new string(marker) != "01")
                 throw new SnippetExecutableException("Fehler beim Laden der Datei!\n Ungültige Formatversion.");
 
             // SnipEngineVersion
 
-            var SnipExecMinVersion_ = br.ReadInt16();
+            var fileVersion = br.ReadInt16();
             // Files from a newer revision are refused; older or equal ones load.
-            if (SnipExecMinVersion_ > SnipExecMinVersion)
-                throw new SnippetExecutableException("Fehler beim Laden der Datei!\n Ungültige Formatrevision. " + SnipExecMinVersion_.ToString() + ">" + SnipExecMinVersion.ToString());
+            if (fileVersion > SnipExecMinVersion)
+                throw new SnippetExecutableException("Fehler beim Laden der Datei!\n Ungültige Formatrevision. " + fileVersion.ToString() + ">" + SnipExecMinVersion.ToString());
             // Zeitstempel
             long timeticks = br.ReadInt64();
             CompilationDate = new DateTime(timeticks);
@@ -74,8 +74,8 @@ namespace SnippetEngine
 
             // Ressourcen laden
             List<object> ressources_global = new List<object>(); // Ressource[]
-            SnipExecSig_ = br.ReadChars(".Res".Length);
-            if (new string(SnipExecSig_) != ".Res")
+            marker = br.ReadChars(".Res".Length);
+            if (new string(marker) != ".Res")
                 throw new SnippetExecutableException("Ressourcenblock konnte nicht in der Datei gefunden werden. Die Datei scheint beschädigt zu sein.");
             var rescount = br.ReadInt32();
             for (int l =0; l < rescount; l++)
@@ -87,8 +87,8 @@ namespace SnippetEngine
             }
             // Localisierungs-Block
             List<ResAllocInfo> ResAllocs = new List<ResAllocInfo>();
-            SnipExecSig_ = br.ReadChars(".Alloc".Length);
-            if (new string(SnipExecSig_) != ".Alloc")
+            marker = br.ReadChars(".Alloc".Length);
+            if (new string(marker) != ".Alloc")
                 throw new SnippetExecutableException("(Re-)Allocationblock konnte nicht in der Datei gefunden werden. Die Datei scheint beschädigt zu sein.");
             rescount = br.ReadInt32();
             for (int l = 0; l < rescount; l++)
@@ -101,8 +101,8 @@ namespace SnippetEngine
                 ResAllocs.Add(res);
             }
             // Codesegment laden!
-            SnipExecSig_ = br.ReadChars(".Code".Length);
-            if (new string(SnipExecSig_) != ".Code")
+            marker = br.ReadChars(".Code".Length);
+            if (new string(marker) != ".Code")
                 throw new SnippetExecutableException("Codesegment konnte nicht in der Datei gefunden werden. Die Datei scheint beschädigt zu sein.");
             rescount = br.ReadInt32();
             var bindings = new List<BindPackage>();

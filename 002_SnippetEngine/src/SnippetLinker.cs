@@ -94,8 +94,8 @@ namespace SnippetEngine
             {
                 for (ushort j = 0; j < Bins[l].RessourceCount; j++)
                 {
-                    var qq = addGlobalRessource(Bins[l].getRessource(j));
-                    Allocs.Add(new SnippetExecutable.ResAllocInfo() { globalId = qq, PrivId = j, SnipId = l });
+                    var globalIndex = addGlobalRessource(Bins[l].getRessource(j));
+                    Allocs.Add(new SnippetExecutable.ResAllocInfo() { globalId = globalIndex, PrivId = j, SnipId = l });
                 }
             }
             return true;

@@ -117,8 +117,8 @@ namespace SnippetEngine.Snippets
 
                     for (int i = 0; i < Count; i++)
                     {
-                        string exp = br.ReadString();
-                        Skript.Add(exp);
+                        string line = br.ReadString();
+                        Skript.Add(line);
                     }
                 }
             }
@@ -135,13 +135,13 @@ namespace SnippetEngine.Snippets
             if (alreadyWritten != null)
             {
                 //Ich hab die Schleife schon geschrieben. Spring in den bereits angelegten Code
-                SnippetExecutionInstruction Jumping1 = new SnippetExecutionInstruction();
-                Jumping1.Code = SnippetExecutionInstruction.InstructionOpCode.ioJump;
+                SnippetExecutionInstruction jump = new SnippetExecutionInstruction();
+                jump.Code = SnippetExecutionInstruction.InstructionOpCode.ioJump;
                 // Example: first written at 3 and Code.Count now 10 gives p1 = -7, an offset
                 // measured from the jump's own index.
-                Jumping1.p1 = Code.Count - alreadyWritten.Value;
-                Jumping1.p1 = -1 * Jumping1.p1; //nach Oben muss man?
-                Code.Add(Jumping1);
+                jump.p1 = Code.Count - alreadyWritten.Value;
+                jump.p1 = -1 * jump.p1; //nach Oben muss man?
+                Code.Add(jump);
                 return true; //Fertig
             }
 

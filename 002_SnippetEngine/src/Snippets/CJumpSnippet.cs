@@ -59,11 +59,11 @@ namespace SnippetEngine.Snippets
             if (alreadyWritten != null)
             {
                 //Ich hab die Schleife schon geschrieben. Spring in den bereits angelegten Code
-                SnippetExecutionInstruction Jumping1 = new SnippetExecutionInstruction();
-                Jumping1.Code = SnippetExecutionInstruction.InstructionOpCode.ioJump;
-                Jumping1.p1 = Code.Count - alreadyWritten.Value;
-                Jumping1.p1 = -1 * Jumping1.p1; //nach Oben muss man?
-                Code.Add(Jumping1);
+                SnippetExecutionInstruction jump = new SnippetExecutionInstruction();
+                jump.Code = SnippetExecutionInstruction.InstructionOpCode.ioJump;
+                jump.p1 = Code.Count - alreadyWritten.Value;
+                jump.p1 = -1 * jump.p1; //nach Oben muss man?
+                Code.Add(jump);
                 return true; //Fertig
             }
 
