@@ -376,7 +376,7 @@ namespace SnippetEngine
 
                 if ((e.expressionType == ExpressionType.etSet) || e.expressionType == ExpressionType.etConst)
                 {
-                    string variable = (e as Expression).Value as string;
+                    string variable = e.Value as string;
                     if (variable != null)
                     {
                         // Checked before "$" because every "$$" name also starts with "$". The

@@ -626,7 +626,7 @@ namespace SnippetEngine
             {
                 double va = Convert.ToDouble(a);
                 double vb = Convert.ToDouble(b);
-                return (double)(va * vb);
+                return va * vb;
             }
             else if (a is long || b is long)
             {
@@ -718,7 +718,7 @@ namespace SnippetEngine
             {
                 double va = Convert.ToDouble(a);
                 double vb = Convert.ToDouble(b);
-                return (double)(va % vb);
+                return va % vb;
             }
             else if (a is long || b is long)
             {

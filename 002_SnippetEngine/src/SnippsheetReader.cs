@@ -323,7 +323,7 @@ namespace SnippetEngine
                 {
                     try
                     {
-                        if ((s as CWireNodeSnippet).NormalizeWire((CWireNodeSnippet.findSnippetID)
+                        if ((s as CWireNodeSnippet).NormalizeWire(
                             ((long l) =>
                         {
                             // The lookup runs over the current list, so wire nodes merged away
@@ -355,7 +355,7 @@ namespace SnippetEngine
                 // stop the others.
                 try
                 {
-                    s.SimplifyConnection((CWireNodeSnippet.findSnippetID)
+                    s.SimplifyConnection(
                         ((long l) =>
                         {
                             if (st.Where((CompilerSnippetClass cc) => { return cc is CWireNodeSnippet && (cc as CWireNodeSnippet).OwnID == l; }).Any())

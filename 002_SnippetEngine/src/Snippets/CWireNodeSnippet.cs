@@ -47,9 +47,7 @@ namespace SnippetEngine.Snippets
                     reader.ReadDouble(); // Width
                     reader.ReadDouble(); // Height
                     
-                    int type = reader.ReadInt32();
-
-                    NodeType = (WireNodeType)type;
+                    NodeType = (WireNodeType)reader.ReadInt32();
 
                     OwnID = reader.ReadInt64();
                     left = reader.ReadInt64();

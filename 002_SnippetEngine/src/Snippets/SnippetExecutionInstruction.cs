@@ -62,8 +62,7 @@ namespace SnippetEngine.Snippets
         {
             // Shift binds looser than +, so each step is (acc + b[n]) << 8; it reassembles
             // little-endian bytes, and wraparound restores negatives.
-            int i = (((b[3] << 8) + b[2] << 8) + b[1] << 8) + b[0];
-            return i;
+            return (((b[3] << 8) + b[2] << 8) + b[1] << 8) + b[0];
         }
 
         public byte[] BringToBytes()
@@ -76,7 +75,7 @@ namespace SnippetEngine.Snippets
 
             // Only the flag bits matter here; the opcode's low bits never reach bit 10, so HasFlag
             // checks read only parameter flags.
-            ParamCodeSeg paramSeg = (ParamCodeSeg)(UInt16)Code;
+            ParamCodeSeg paramSeg = (ParamCodeSeg)Code;
 
             // Parameter order p1..p6 is fixed and must match LoadFromBytes and CalcSize.
             if (paramSeg.HasFlag(ParamCodeSeg.p1))
