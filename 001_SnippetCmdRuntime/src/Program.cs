@@ -75,8 +75,8 @@ namespace SnippetCmdRuntime
             Console.WriteLine("=====   Snippet Engine CommandLine Execution Tool    =====");
             Console.WriteLine("==========================================================");
             Console.WriteLine("");
-            Console.WriteLine("Version: SnippetEngine V. 0.4 (alpha)");
-            Console.WriteLine("Datum: 15.01.2017");
+            Console.WriteLine("Version: " + SnippetEngine.SnippetEngineVersion.VersionString);
+            Console.WriteLine("Datum: " + SnippetEngine.SnippetEngineVersion.ReleaseDate);
             Console.WriteLine("");
             Console.WriteLine("Bereite Engine vor...");
 

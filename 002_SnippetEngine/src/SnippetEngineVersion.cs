@@ -7,9 +7,6 @@ namespace SnippetEngine
         public const int MinorVersion = 4;
         public const string ReleaseDate = "15.01.2017";
         public const string Programmer = "Jan Beispiel";
-        /// <summary>
-        /// Constant 1, kept apart from SnippetExecutable.SnipExecMinVersion.
-        /// </summary>
-        public static short ExecutableMinimalVersion { get { return 1; } }
+        public static short ExecutableMinimalVersion { get { return SnippetExecutable.SnipExecMinVersion; } }
     }
 }

@@ -55,7 +55,7 @@ namespace SnippetEngine
             if (new string(marker) != SnipExecSig.Substring(0, SnipExecSig.Length - 2))
                 throw new SnippetExecutableException("Fehler beim Laden der Datei!\nKeine gültige Datei-Signatur einer SnippetExecutable. Signatur: " + new string(marker));
             marker = br.ReadChars(2);
-            if (new string(marker) != "01")
+            if (new string(marker) != SnipExecSig.Substring(SnipExecSig.Length - 2))
                 throw new SnippetExecutableException("Fehler beim Laden der Datei!\n Ungültige Formatversion.");
 
             // SnipEngineVersion

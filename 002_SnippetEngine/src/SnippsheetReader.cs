@@ -153,8 +153,7 @@ namespace SnippetEngine
                 bw.Position = 0;
 
                 write_int(bw, Sig);
-                Guid empty = Guid.Parse("{00000000-0000-0000-0000-000000000000}");
-                byte[] tmp = empty.ToByteArray();
+                byte[] tmp = Guid.Empty.ToByteArray();
                 bw.Write(tmp, 0, 16);
                 write_int(bw, 0);
 
