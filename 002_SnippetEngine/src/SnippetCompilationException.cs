@@ -40,19 +40,19 @@ namespace SnippetEngine
             this.errorPosition = position;
         }
 
-         public override void GetObjectData(SerializationInfo info, StreamingContext context)
-                  {
-                         base.GetObjectData(info,context);
-                                   // The position is stored as a whole object and read back by the
-                                   // protected constructor under the same key.
-                                   info.AddValue("errorPos", this.errorPosition);
-                                         }
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info,context);
+            // The position is stored as a whole object and read back by the
+            // protected constructor under the same key.
+            info.AddValue("errorPos", this.errorPosition);
+        }
 
-         protected SnippetCompilationException(SerializationInfo info, StreamingContext context) : base(info, context)
-                {
+        protected SnippetCompilationException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
 
-              this.errorPosition = (CompilationErrorPosition)info.GetValue("errorPos", typeof (CompilationErrorPosition));
-                    }
+            this.errorPosition = (CompilationErrorPosition)info.GetValue("errorPos", typeof (CompilationErrorPosition));
+        }
        
     }
 }
