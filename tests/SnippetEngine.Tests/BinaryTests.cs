@@ -14,7 +14,7 @@ namespace SnippetEngine.Tests
         /// <summary>
         /// Hauptblatt: Calc -> If -> Meldung "Haupt" -> Sprung "Unter" -> Exit; Unterblatt: Meldung "Unter".
         /// </summary>
-        static ExecutableByteCode Main()
+        static ExecutableByteCode MainSheet()
         {
             var sw = new SheetWriter();
             sw.Start(1);
@@ -48,7 +48,7 @@ namespace SnippetEngine.Tests
         public void SavedBytecodeLoadsWithCodeResourcesTitleAndMainFlag()
         {
             string file = Path.GetTempFileName();
-            Main().SaveToFile(file);
+            MainSheet().SaveToFile(file);
 
             foreach (var loaded in new[] { new ExecutableByteCode(file), new ExecutableByteCode(new MemoryStream(File.ReadAllBytes(file))) })
             {
@@ -72,7 +72,7 @@ namespace SnippetEngine.Tests
         {
             var linker = new SnippetLinker();
             Assert.True(linker.BindExecutableByteCode(Saved(Sub())));
-            Assert.True(linker.BindExecutableByteCode(new MemoryStream(Saved(Main()))));
+            Assert.True(linker.BindExecutableByteCode(new MemoryStream(Saved(MainSheet()))));
             var ms = new MemoryStream();
             linker.LinkProject(ms);
 
@@ -87,8 +87,8 @@ namespace SnippetEngine.Tests
             Assert.Throws<SnippetLinkerException>(() => linker.LinkProject(new MemoryStream()));
 
             linker = new SnippetLinker();
-            Assert.True(linker.BindExecutableByteCode(Main()));
-            Assert.False(linker.BindExecutableByteCode(Main()));
+            Assert.True(linker.BindExecutableByteCode(MainSheet()));
+            Assert.False(linker.BindExecutableByteCode(MainSheet()));
         }
 
         [Fact]
@@ -96,7 +96,7 @@ namespace SnippetEngine.Tests
         {
             var file = new FileInfo(Path.GetTempFileName());
             var linker = new SnippetLinker();
-            linker.BindExecutableByteCode(Main());
+            linker.BindExecutableByteCode(MainSheet());
             linker.BindExecutableByteCode(Sub());
             linker.LinkProject(file);
 
